@@ -66,6 +66,7 @@ namespace ISerialPort
         
             IsEventDataReceived = true;
             com.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(Com_DataReceived);
+            WriteDataPackQueue = new ConcurrentQueue<WriteDataPack>();
         }
 
         #region 检测串口接收区数据，但不事件接收函数
@@ -233,6 +234,7 @@ namespace ISerialPort
                                         }
                                     }
                                     SWriteLog.Write(strsb.ToString());
+                                    SWriteLog.Flush();
                                 }
                             }
                         }
@@ -294,6 +296,8 @@ namespace ISerialPort
                 // The closed flag is cleared last, so the receive handler ignores traffic until
                 // the buffers have been discarded.
                 bolClose = false;
+                ReceivedThread = new Thread(WriteQueueThread) { IsBackground = true };
+                ReceivedThread.Start();
                 return true;
             }
             catch (Exception ex)
@@ -318,9 +322,12 @@ namespace ISerialPort
                 {
                     CloseSerialPort();
                     com.Open();
+                    curPortName = com.PortName;
                     DiscardInBuffer();
                     DiscardOutBuffer();
                     bolClose = false;
+                    ReceivedThread = new Thread(WriteQueueThread) { IsBackground = true };
+                    ReceivedThread.Start();
                 }
                 return !bolClose;
             }

@@ -254,11 +254,11 @@ namespace SocketCommunication
         private byte[] PackHandShakeData(string secKeyAccept)
         {
             var responseBuilder = new StringBuilder();
-            responseBuilder.Append("HTTP/1.1 101 Switching Protocols" + Environment.NewLine);
-            responseBuilder.Append("Upgrade: websocket" + Environment.NewLine);
-            responseBuilder.Append("Connection: Upgrade" + Environment.NewLine);
+            responseBuilder.Append("HTTP/1.1 101 Switching Protocols" + "\r\n");
+            responseBuilder.Append("Upgrade: websocket" + "\r\n");
+            responseBuilder.Append("Connection: Upgrade" + "\r\n");
             // The empty line after the last header ends the HTTP response.
-            responseBuilder.Append("Sec-WebSocket-Accept: " + secKeyAccept + Environment.NewLine + Environment.NewLine);
+            responseBuilder.Append("Sec-WebSocket-Accept: " + secKeyAccept + "\r\n" + "\r\n");
             return Encoding.UTF8.GetBytes(responseBuilder.ToString());
         }
 
