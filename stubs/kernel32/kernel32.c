@@ -138,7 +138,7 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
         buffer[copied] = '\0';
         if (copied + 1 < size) buffer[copied + 1] = '\0';
     } else {
-        const char *value = found ? out.d : (def != NULL ? def : "");
+        const char *value = found && out.n > 0 ? out.d : (found || def == NULL ? "" : def);
         size_t n = found ? out.n : strlen(value);
         copied = n < (size_t)size - 1 ? (int)n : size - 1;
         memcpy(buffer, value, copied);
