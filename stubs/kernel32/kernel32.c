@@ -191,10 +191,11 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     if (add.n > 0 && !done) {
         put(&add, "\r\n", 2);
         if (at == 0) {
+            /* A new section goes at the end, with the key under it. */
+            put(&out, "[", 1);
+            put(&out, section, strlen(section));
+            put(&out, "]\r\n", 3);
             at = out.n;
-            insert(&add, 0, "]\r\n", 3);
-            insert(&add, 0, section, strlen(section));
-            insert(&add, 0, "[", 1);
         }
         insert(&out, at, add.d, add.n);
         changed = 1;
