@@ -61,6 +61,7 @@ public class ConfigHelperTests : IDisposable
         Assert.Equal("gone", ReadWriteInI.ReadString("B", "k3", "gone"));
         Assert.Equal("4", ReadWriteInI.ReadString("C", "k4"));
 
+        ReadWriteInI.WriteString("D", "k5", "5");
         ReadWriteInI.DeleteAllSection();
         Assert.DoesNotContain("[", File.ReadAllText(file));
     }

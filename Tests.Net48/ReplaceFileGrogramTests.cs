@@ -16,11 +16,12 @@ public class ReplaceFileGrogramTests : IDisposable
     {
         Directory.CreateDirectory(work);
         string dir = Path.GetDirectoryName(exe);
-        File.WriteAllText(Path.Combine(dir, list), string.Format("{0}/s1,{0}/t1\n{0}/s2,{0}/t2\n\n", work));
+        File.WriteAllText(Path.Combine(dir, list), string.Format("{0}/s1,{0}/t1\n{0}/s2,{0}/t2\n\n{0}/s3,{0}/no-such-folder/t3\n", work));
         File.WriteAllText(Path.Combine(dir, script), "#!/bin/sh\necho \"$@\" > " + work + "/args\n");
         Process.Start("chmod", "+x " + Path.Combine(dir, script)).WaitForExit();
         File.WriteAllText(work + "/s1", "one");
         File.WriteAllText(work + "/s2", "two");
+        File.WriteAllText(work + "/s3", "kept");
         File.WriteAllText(work + "/t1", "old");
     }
 
@@ -44,6 +45,8 @@ public class ReplaceFileGrogramTests : IDisposable
         Assert.Equal("two", File.ReadAllText(work + "/t2"));
         Assert.False(File.Exists(work + "/s1"));
         Assert.False(File.Exists(work + "/s2"));
+        // A source whose copy fails stays.
+        Assert.Equal("kept", File.ReadAllText(work + "/s3"));
         for (int i = 0; i < 100 && !File.Exists(work + "/args"); i++) Thread.Sleep(50);
         Assert.Equal("@@@ " + updater.Id, File.ReadAllText(work + "/args").Trim());
     }

@@ -80,6 +80,8 @@ public class SPortTests : IDisposable
     public void Reopen_keeps_the_port_name_so_the_port_can_be_closed_again()
     {
         Open();
+        Assert.True(port.bReOpenSerialPort());
+        Assert.Equal(device.Path, port.getSerialPortName());
         port.CloseSerialPort();
         Assert.Equal("", port.getSerialPortName());
         Assert.True(port.bReOpenSerialPort());

@@ -80,10 +80,21 @@ public class SocketCommunicationTests
         var status = new BlockingCollection<Tuple<string, int>>();
         server.MessageStatu += (ip, statu, msg, listenPort) => status.Add(Tuple.Create(ip, statu));
         Assert.True(server.StartListen("127.0.0.1", port, out err), err);
-        Assert.True(new Tcp_Client().bConnect("127.0.0.1", port, out err), err);
+        var client = new Tcp_Client();
+        var atClient = new BlockingCollection<int>();
+        client.MessageStatu += (ip, statu, msg) => atClient.Add(statu);
+        Assert.True(client.bConnect("127.0.0.1", port, out err), err);
         string key = Next(status).Item1;
         server.CloseSocket("");
         Assert.False(server.bolSendData(key, "x", out err));
+        // The client sees the server close the connection and stops counting as connected.
+        Assert.Equal(-1, Next(atClient));
+        Assert.False(client.bolSendData("x", out err));
+
+        // A stopped server starts again on the same port.
+        Assert.True(server.StartListen("127.0.0.1", port, out err), err);
+        Assert.True(new Tcp_Client().bConnect("127.0.0.1", port, out err), err);
+        Assert.Equal(1, Next(status).Item2);
     }
 
     [Fact]
@@ -124,7 +135,7 @@ public class SocketCommunicationTests
         Assert.Equal(WebSocketState.Open, client.State);
         string key = Next(status).Item1;
 
-        foreach (string text in new[] { "hello", new string('x', 300) })
+        foreach (string text in new[] { "hello", new string('x', 300), new string('y', 200000) })
         {
             client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
             Assert.Equal(text, Next(atServer));
@@ -135,9 +146,68 @@ public class SocketCommunicationTests
         byte[] large = Enumerable.Range(0, 70000).Select(i => (byte)('a' + i % 26)).ToArray();
         Assert.True(server.bolSendData(key, large, out err), err);
         Assert.Equal(large, Receive(client));
+        var empty = System.Threading.Tasks.Task.Run(() => { string e; return server.bolSendData(key, "", out e); });
+        Assert.True(empty.Wait(5000) && empty.Result, "an empty message was not sent");
+        Assert.Empty(Receive(client));
 
         server.CloseSocket(key);
         Assert.ThrowsAny<Exception>(() => Receive(client));
+    }
+
+    [Fact]
+    public void WebSocket_takes_frames_split_or_joined_across_reads_fragments_ping_and_close()
+    {
+        int port = FreePort(SocketType.Stream, ProtocolType.Tcp);
+        var server = new Server();
+        var status = new BlockingCollection<int>();
+        var atServer = new BlockingCollection<string>();
+        server.MessageStatu += (ip, statu, msg, listenPort) => status.Add(statu);
+        server.AcceptData += (ip, statu, data, len, listenPort) => atServer.Add(Encoding.UTF8.GetString(data, 0, len));
+        string err;
+        Assert.True(server.StartListen("127.0.0.1", port, out err), err);
+        using (var tcp = new TcpClient("127.0.0.1", port))
+        {
+            var stream = tcp.GetStream();
+            stream.ReadTimeout = 5000;
+            byte[] request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+                "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
+            stream.Write(request, 0, request.Length);
+            Assert.Contains("101 Switching Protocols", Encoding.ASCII.GetString(Read(stream, 129)));
+            Assert.Equal(1, Next(status));
+
+            // Two whole messages, one in two fragments with a ping between them, in one write.
+            byte[] joined = Frame(0x81, "one").Concat(Frame(0x01, "tw")).Concat(Frame(0x89, "p")).Concat(Frame(0x80, "o")).ToArray();
+            stream.Write(joined, 0, joined.Length);
+            Assert.Equal(new byte[] { 0x8A, 1, (byte)'p' }, Read(stream, 3));
+            Assert.Equal("one", Next(atServer));
+            Assert.Equal("two", Next(atServer));
+
+            byte[] split = Frame(0x81, "three");
+            stream.Write(split, 0, 4);
+            Thread.Sleep(200);
+            stream.Write(split, 4, split.Length - 4);
+            Assert.Equal("three", Next(atServer));
+
+            byte[] close = Frame(0x88, "");
+            stream.Write(close, 0, close.Length);
+            Assert.Equal(new byte[] { 0x88, 0 }, Read(stream, 2));
+            Assert.Equal(-1, Next(status));
+            Assert.Equal(0, atServer.Count);
+        }
+    }
+
+    // A client frame, masked with a zero key so its payload stays as written.
+    static byte[] Frame(int first, string text)
+    {
+        byte[] payload = Encoding.UTF8.GetBytes(text);
+        return new byte[] { (byte)first, (byte)(0x80 | payload.Length), 0, 0, 0, 0 }.Concat(payload).ToArray();
+    }
+
+    static byte[] Read(System.IO.Stream stream, int count)
+    {
+        var data = new byte[count];
+        for (int n = 0, r = 1; n < count && r > 0; n += r) r = stream.Read(data, n, count - n);
+        return data;
     }
 
     static byte[] Receive(ClientWebSocket client)

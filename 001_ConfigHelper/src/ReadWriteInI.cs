@@ -210,7 +210,13 @@ namespace ConfigHelper
         /// </summary>
         public static void DeleteAllSection()
         {
-            // With every argument null, nothing in the file is targeted by name.
+            // A null section lists the section names, each ending in a NUL; each one is removed
+            // with its keys.
+            byte[] retBuf = new byte[65536];
+            int size = GetPrivateProfileString(null, null, null, retBuf, retBuf.Length, m_IniFile);
+            foreach (string sec in gpkcode.GetString(retBuf, 0, size).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
+                WritePrivateProfileString(getBytes(sec), null, null, m_IniFile);
+            // With every argument null the profile API only flushes its cache.
             WritePrivateProfileString(null, null, null, m_IniFile);
         }
     }

@@ -123,8 +123,8 @@ namespace SerialPortInterface
             strErr = "";
             try
             {
-                // Reopening closes any previous port first. The DataReceived handler is added
-                // again on every open, so after several opens each chunk triggers several reads.
+                // Reopening closes any previous port first. The DataReceived handler is removed
+                // before it is added, so it stays registered once however often the port opens.
                 CloseSerialPort();
                 setReadWriteTimes(BaudRate);
                 com.BaudRate = BaudRate;
@@ -136,6 +136,7 @@ namespace SerialPortInterface
                 com.ReadTimeout = this.ReadTimeout;
                 com.ReceivedBytesThreshold = this.ReceivedBytesThreshold;
                 //接收資料通知，當你接收到任何資料時，那麼呼叫DataReceived函數做處理;
+                com.DataReceived -= new SerialDataReceivedEventHandler(DataReceived);
                 com.DataReceived += new SerialDataReceivedEventHandler(DataReceived);
                 com.Open();
                 return true;
@@ -165,17 +166,21 @@ namespace SerialPortInterface
                     this.com.Read(bdata, 0, bytelength);
                     // DataReceived runs on a serial-port worker thread, so while a request/reply
                     // call is waiting, every arriving chunk is collected in ByteWaitLst instead of
-                    // being raised as an event.
-                    if (bolWaiting)
+                    // being raised as an event. The lock keeps the list whole while the
+                    // waiting caller copies it.
+                    lock (ByteWaitLst)
                     {
-                        ByteWaitLst.AddRange(bdata);
-                    }
-                    else
-                    {
-                        // Unsolicited data goes to subscribers; with no subscriber AcceptData is
-                        // null, and the resulting exception is swallowed by the catch, so those
-                        // bytes are lost.
-                        AcceptData(bdata); //接收 handle
+                        if (bolWaiting)
+                        {
+                            ByteWaitLst.AddRange(bdata);
+                        }
+                        else
+                        {
+                            // Unsolicited data goes to subscribers; with no subscriber AcceptData is
+                            // null, and the resulting exception is swallowed by the catch, so those
+                            // bytes are lost.
+                            AcceptData(bdata); //接收 handle
+                        }
                     }
                 }
             }
@@ -219,7 +224,7 @@ namespace SerialPortInterface
             try
             {
                 //開始暫時幫忙接收 正常回傳的值
-                bolWaiting = true; ByteWaitLst.Clear();
+                lock (ByteWaitLst) { bolWaiting = true; ByteWaitLst.Clear(); }
                 //傳送
                 com.Write(byteSend, 0, byteSend.Length);
                 int uTimes = get_UseTimes(byteSend.Length);
@@ -244,15 +249,18 @@ namespace SerialPortInterface
                 }
                 //結束暫時幫忙接收 正常回傳的值
                 //接收回來的值放在 ByteWaitLst
-                if (ByteWaitLst.Count > 0)
+                lock (ByteWaitLst)
                 {
-                    resultByte = ByteWaitLst.ToArray(); //可放回陣列
+                    if (ByteWaitLst.Count > 0)
+                    {
+                        resultByte = ByteWaitLst.ToArray(); //可放回陣列
+                    }
+                    // Clearing the flag after copying sends any later bytes to AcceptData rather than
+                    // into this reply. A return of 0 leaves resultByte as a single zero byte, so
+                    // callers must check the count.
+                    bolWaiting = false;
+                    return ByteWaitLst.Count;
                 }
-                // Clearing the flag after copying sends any later bytes to AcceptData rather than
-                // into this reply. A return of 0 leaves resultByte as a single zero byte, so
-                // callers must check the count.
-                bolWaiting = false;
-                return ByteWaitLst.Count;
             }
             catch (Exception)
             {

@@ -168,6 +168,8 @@ namespace ISerialPort
         ConcurrentQueue<string> QueueLog;
         public void setLogFile(string strFileLog)
         {
+            // A writer from an earlier call is closed before the new one replaces it.
+            if (SWriteLog != null) SWriteLog.Dispose();
             SWriteLog = new StreamWriter(strFileLog, false);
             QueueLog = new ConcurrentQueue<string>();
             bolWrieLog = true;
@@ -238,7 +240,11 @@ namespace ISerialPort
                                 }
                             }
                         }
-                        catch (Exception) { };
+                        catch (Exception)
+                        {
+                            // A failed write is reported the way a failed read is: status -1, no data.
+                            if (DataReceived != null) DataReceived.Invoke(curPortName, null, -1);
+                        };
                     }
                 }
                 else
@@ -310,8 +316,8 @@ namespace ISerialPort
 
         /// <summary>
         /// Reopens with the name and settings still held by the port from the last open. If that
-        /// name is not in the current port list, nothing is opened and the result follows the
-        /// existing closed flag.
+        /// name is not in the current port list, nothing is opened and the result says whether the
+        /// port is open.
         /// </summary>
         public bool bReOpenSerialPort()
         {
@@ -329,7 +335,7 @@ namespace ISerialPort
                     ReceivedThread = new Thread(WriteQueueThread) { IsBackground = true };
                     ReceivedThread.Start();
                 }
-                return !bolClose;
+                return !bolClose && com.IsOpen;
             }
             catch (Exception) {
                 return false;
@@ -430,8 +436,8 @@ namespace ISerialPort
             {
                 try
                 {
-                    this.DataBits = DataBits;
                     com.DataBits = DataBits;
+                    this.DataBits = DataBits;
                 }
                 catch (Exception) { }
             }
@@ -442,8 +448,8 @@ namespace ISerialPort
             {
                 try
                 {
-                    this.StopBits = StopBits;
                     com.StopBits = StopBits;
+                    this.StopBits = StopBits;
                 }
                 catch (Exception) { }
             }
@@ -454,8 +460,8 @@ namespace ISerialPort
             {
                 try
                 {
-                    this.Parity = Parity;
                     com.Parity = Parity;
+                    this.Parity = Parity;
                 }
                 catch (Exception) { }
             }

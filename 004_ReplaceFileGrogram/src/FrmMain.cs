@@ -72,8 +72,8 @@ namespace ReplaceFileGrogram
                         {
                             string[] file = _item.Split(',');
                             // Paths are used as written; relative ones resolve against the working
-                            // directory, not curPath.
-                            BolCopyFile(file[0], file[1]);
+                            // directory, not curPath. A source whose copy fails is kept.
+                            if (!BolCopyFile(file[0], file[1])) continue;
 
                             System.Threading.Thread.Sleep(100);
                             DeleteFile(file[0]);
@@ -130,7 +130,8 @@ namespace ReplaceFileGrogram
                 for (int j = iCount; j>0;j--)
                 {
                     ret = false;
-                    foreach (System.Diagnostics.Process p in System.Diagnostics.Process.GetProcesses())
+                    System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcesses();
+                    foreach (System.Diagnostics.Process p in processes)
                     {
                         if (p.Id == Pid)
                         {
@@ -145,6 +146,7 @@ namespace ReplaceFileGrogram
                             break;
                         }
                     }
+                    foreach (System.Diagnostics.Process p in processes) p.Dispose();
                     // The PID is gone from the process list, so the process has ended.
                     if (!ret)
                     {
@@ -152,6 +154,8 @@ namespace ReplaceFileGrogram
                         j = -1;
                         break;
                     }
+                    // Still running after this pass: false unless a later pass finds it gone.
+                    ret = false;
                     System.Threading.Thread.Sleep(300);
                 }
             }

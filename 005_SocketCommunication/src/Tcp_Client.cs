@@ -141,6 +141,7 @@ namespace SocketCommunication
             catch (Exception e)
             {
                 ErrMsg = e.Message;
+                if (this.client != null) this.client.Close();
                 return false;
             }
         }
@@ -158,14 +159,19 @@ namespace SocketCommunication
             {
                 try
                 {
-                    // Receive blocks until data arrives. A result of 0 means the peer closed, but
-                    // the loop keeps calling Receive until an exception occurs or DisConnect
-                    // clears the flag.
+                    // Receive blocks until data arrives. A result of 0 means the peer closed: the
+                    // loop reports -1 and ends, as it does when an exception occurs.
                     result = client.Receive(_acceptedbyte);
                     if (result > 0 && AcceptData != null)
                     {
                         // Status 0 marks data received by the client.
                         AcceptData(sIpAdress, 0, _acceptedbyte, result);
+                    }
+                    else if (result == 0)
+                    {
+                        if (MessageStatu != null)
+                            MessageStatu(sIpAdress, -1, "接收出错：长度为零。");
+                        break;
                     }
                 }
                 catch (Exception e)

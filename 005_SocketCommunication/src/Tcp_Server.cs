@@ -34,6 +34,7 @@ namespace SocketCommunication
 
         private string sLocalIp = ""; //监测的本机IP
         private int iLocalPort;       //监测的端口号  
+        private Socket myserversocket; //监听的Socket
 
         /// <summary>
         /// This event is static and shared by every Tcp_Server instance. It is used only by the
@@ -115,6 +116,7 @@ namespace SocketCommunication
                 // The flag is set before Bind, so a concurrent second call returns true early. The
                 // catch block resets it if startup fails.
                 bolStartServiceOK = true;
+                bolExit = false;
                 IPAddress ip;
                 // An empty address binds to IPAddress.Any, meaning all local IPv4 interfaces. A
                 // null address throws and is reported via ErrMsg.
@@ -127,7 +129,7 @@ namespace SocketCommunication
 				//参数：AddressFamily:指定Socket使用的寻址方案,套接字要使用的地址族
 				//SocketType:基类无验证状态、面向连接的流套接字，支持一对一的连接;且此类为流指定数据流 Stream:
 				//ProtocolType:指定一个（传输控制协议，它是各种 Internet 和 Intranet 协议的支柱）Tcp作为此Socket(套接字)的协议
-                Socket myserversocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                myserversocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 if (this.ReceiveBufferSize > 0)
                 {
                     myserversocket.ReceiveBufferSize = this.ReceiveBufferSize;
@@ -165,6 +167,7 @@ namespace SocketCommunication
             {
                 bolStartServiceOK = false;
                 ErrMsg = e.Message;
+                if (myserversocket != null) myserversocket.Close();
             }
             return flag;
         }
@@ -287,10 +290,17 @@ namespace SocketCommunication
                     //设置为后台线程，当所有前台线程关闭时，改线程才会关闭
                     threadclient.IsBackground = true;
                     threadclient.Start(socketsend);
-                } catch(Exception )
+                } catch(Exception e)
                 {
-                    // Any accept failure ends the loop permanently. A new StartListen call returns
-                    // true because bolStartServiceOK is still set.
+                    // Any accept failure ends the loop. Unless CloseSocket("") stopped it, the
+                    // failure is reported and the listener closed, so StartListen can start again.
+                    if (!bolExit && socketwatch == myserversocket)
+                    {
+                        bolStartServiceOK = false;
+                        socketwatch.Close();
+                        if (MessageStatu != null)
+                            MessageStatu(sLocalIp + ":" + iLocalPort, -1, "Accept_Socket接收出错：" + e.Message, iLocalPort);
+                    }
                     break;
                 }
             }
@@ -373,6 +383,9 @@ namespace SocketCommunication
                     }
                 }
             }
+            // A client still registered when the loop ends, for example one accepted as the
+            // server stopped, is closed and removed.
+            this.CloseSocket(sIpAdress);
         }
         #endregion
 
@@ -405,11 +418,13 @@ namespace SocketCommunication
         /// <param name="sIpAddress"></param>
         public void CloseSocket(string sIpAddress)
         {
-            // An empty address closes every client and sets bolExit, which stops the accept and
-            // read loops. The listening socket itself is not closed here.
+            // An empty address closes every client and the listening socket and sets bolExit,
+            // which stops the accept and read loops.
             if(sIpAddress == string.Empty)
             {
                 this.bolExit = true;
+                this.bolStartServiceOK = false;
+                if (myserversocket != null) myserversocket.Close();
                  
                 // Takes a snapshot of the keys so entries can change while the loop runs.
                 foreach (string sIP in SocketClientList.Keys.ToArray())

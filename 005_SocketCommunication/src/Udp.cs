@@ -205,9 +205,16 @@ namespace SocketCommunication
                     String sErr;
                     // Entries must be "ip:port" and longer than 7 characters after trimming.
                     // Shorter entries are skipped silently. An entry without a colon, or with a
-                    // port that is not numeric, throws out of this method.
-                    if (ipaddr.Trim().Length>7 && !bolSendData(ipaddr.Substring(0, ipaddr.IndexOf(":")).Trim(), int.Parse(ipaddr.Substring(ipaddr.IndexOf(":") + 1).Trim()), sendBytes, out sErr))
-                        ErrMsg += (sErr+" ; ");
+                    // port that is not numeric, adds its error and the other entries are still sent.
+                    try
+                    {
+                        if (ipaddr.Trim().Length>7 && !bolSendData(ipaddr.Substring(0, ipaddr.IndexOf(":")).Trim(), int.Parse(ipaddr.Substring(ipaddr.IndexOf(":") + 1).Trim()), sendBytes, out sErr))
+                            ErrMsg += (sErr+" ; ");
+                    }
+                    catch (Exception e)
+                    {
+                        ErrMsg += ("[" + ipaddr + "]" + e.Message + " ; ");
+                    }
                 }
                     
             }

@@ -89,6 +89,7 @@ namespace SocketCommunication
         {
             Boolean bolReturn = false;
             ErrMsg = "";
+            Socket ServerSocket = null;
             // A second start call returns true without binding again, even with a different IP or
             // port.
             if (bolStartServiceOK) { return true; }//如果是已经启动了的,则返回
@@ -115,7 +116,7 @@ namespace SocketCommunication
                 IPEndPoint ipEndPoint = new IPEndPoint(localAddr, this.iLocalPort);//指定服务器侦听ip和端口
 
                 /*创建服务器Socket*/
-                Socket ServerSocket = new Socket(ipEndPoint.Address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                ServerSocket = new Socket(ipEndPoint.Address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
                 // A non-positive size keeps the socket default and stores it back. The per-client
                 // receive buffer then gets a real, positive size.
@@ -142,6 +143,7 @@ namespace SocketCommunication
             {
                 bolStartServiceOK = false;
                 ErrMsg = ex.Message;
+                if (ServerSocket != null) ServerSocket.Close();
             }
             return bolReturn;
         }
@@ -205,6 +207,12 @@ namespace SocketCommunication
             bool bolfirst = false;
             int recByteLength;
             Byte[] resultBytes;
+            // TCP may split a frame over several reads or join several in one: bytes wait in
+            // frameBytes until a whole frame is there, and a fragmented message's payload waits in
+            // messageBytes until its final frame.
+            List<byte> frameBytes = new List<byte>();
+            List<byte> messageBytes = new List<byte>();
+            int frameLength;
             while (true)
             {
                 try
@@ -222,9 +230,39 @@ namespace SocketCommunication
                                  Console.WriteLine("已经发送握手协议了....");
                         }
                         //has shake hand and connect success
-                        else if (bolAnalyticData(recvBytes, recByteLength, out  resultBytes) && AcceptData != null)
+                        else
                         {
-                            AcceptData(sIpAdress, 2, resultBytes, resultBytes.Length, this.iLocalPort);
+                            frameBytes.AddRange(recvBytes.Take(recByteLength));
+                            while ((frameLength = iFrameLength(frameBytes)) > 0)
+                            {
+                                byte[] frame = frameBytes.GetRange(0, frameLength).ToArray();
+                                frameBytes.RemoveRange(0, frameLength);
+                                if (!bolAnalyticData(frame, frameLength, out resultBytes)) { continue; }
+                                int opcode = frame[0] & 0x0F;
+                                // A ping is answered with a pong and a close with a close, each with
+                                // the payload it came with; a pong needs no answer.
+                                if (opcode == 0x8 || opcode == 0x9)
+                                {
+                                    byte[] reply = sendPackData(resultBytes)[0];
+                                    reply[0] = (byte)(opcode == 0x8 ? 0x88 : 0x8A);
+                                    clientSocket.Send(reply);
+                                }
+                                if (opcode == 0x8)
+                                {
+                                    if (MessageStatu != null) { MessageStatu(sIpAdress, -1, "客户端已关闭连接。", this.iLocalPort); }
+                                    CloseSocket(sIpAdress);
+                                    return;
+                                }
+                                // Text, binary and continuation frames: the message is whole at FIN.
+                                if (opcode > 0x2) { continue; }
+                                messageBytes.AddRange(resultBytes);
+                                if ((frame[0] & 0x80) == 0x80)
+                                {
+                                    resultBytes = messageBytes.ToArray();
+                                    messageBytes.Clear();
+                                    if (AcceptData != null) { AcceptData(sIpAdress, 2, resultBytes, resultBytes.Length, this.iLocalPort); }
+                                }
+                            }
                         }
                     }
                     else
@@ -276,8 +314,7 @@ namespace SocketCommunication
             // Fewer than 2 bytes cannot hold even the frame header.
             if (recByteLength < 2) { return false; }
 
-            //先解析've received bytes'，客户端FIN标志是不是0X81和掩码标志位是不是1
-            if ((recBytes[0] & 0x80) != 0x80) { return false; }
+            //先解析've received bytes'，掩码标志位是不是1; FIN is read by the caller, which joins fragments
             // The mask bit must be set, since client-to-server frames carry a mask. An unmasked
             // frame returns false.
             if ((recBytes[1] & 0x80) != 0x80) { return false; }
@@ -333,6 +370,31 @@ namespace SocketCommunication
             resultBytes = realDataBytes;
 
             return true;
+        }
+
+        /// <summary>
+        /// Length of the first frame in the bytes gathered so far, header included, or 0 while the
+        /// whole frame has not arrived yet.
+        /// </summary>
+        private int iFrameLength(List<byte> bytes)
+        {
+            if (bytes.Count < 2) { return 0; }
+            long len = bytes[1] & 0x7F;
+            int head = ((bytes[1] & 0x80) == 0x80) ? 6 : 2;
+            if (len == 126)
+            {
+                if (bytes.Count < 4) { return 0; }
+                len = bytes[2] << 8 | bytes[3];
+                head += 2;
+            }
+            else if (len == 127)
+            {
+                if (bytes.Count < 10) { return 0; }
+                len = 0;
+                for (int i = 2; i < 10; i++) { len = len << 8 | bytes[i]; }
+                head += 8;
+            }
+            return (bytes.Count < head + len) ? 0 : (int)(head + len);
         }
 
         /// <summary>
@@ -458,7 +520,8 @@ namespace SocketCommunication
                 // with sendMax 65536 give chunks of 65536, 65536 and 18928.
                 byte[] ret = bytes.Skip(iLoop * num).Take(num).ToArray();
                 iSended += ret.Length;
-                if (ret.Length != 0)
+                // An empty message still gets its one empty frame.
+                if (ret.Length != 0 || iLoop == 0)
                 {
                     // This is decided before the header is built, so each chunk knows whether more
                     // data follows it.

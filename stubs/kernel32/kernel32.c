@@ -3,7 +3,8 @@
  * (INI file) functions that ConfigHelper.ReadWriteInI calls, GetPrivateProfileString and
  * WritePrivateProfileString. Names and values are raw bytes (UTF-8), each may be NULL; names
  * match regardless of case; whitespace around names and values is trimmed; lines that are
- * neither "[section]" nor "key=value" stay as they are.
+ * neither "[section]" nor "key=value" stay as they are. As on Windows, a write with a NULL section
+ * only flushes, which here changes nothing.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -165,7 +166,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     Line *lines = load(file, &text, &count);
     Buf out = { NULL, 0, 0 }, add = { NULL, 0, 0 };
     int insection = 0, changed = 0, done = 0, ok = 1;
-    int whole = section == NULL || key == NULL; /* removes whole sections */
+    int whole = key == NULL; /* removes the whole section */
 
     if (section != NULL && key != NULL && value != NULL) {
         put(&add, key, strlen(key));
@@ -175,7 +176,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     for (i = 0; i < count; i++) {
         Line *l = &lines[i];
         if (l->kind == SECTION)
-            insection = section == NULL || same(l->name, l->namelen, section);
+            insection = same(l->name, l->namelen, section);
         if (insection && whole) {
             changed = 1;
         } else if (l->kind == KEY && insection && !done && same(l->name, l->namelen, key)) {
