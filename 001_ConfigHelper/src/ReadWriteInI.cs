@@ -215,7 +215,7 @@ namespace ConfigHelper
             byte[] retBuf = new byte[65536];
             int size = GetPrivateProfileString(null, null, null, retBuf, retBuf.Length, m_IniFile);
             foreach (string sec in gpkcode.GetString(retBuf, 0, size).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
-                WritePrivateProfileString(getBytes(sec), null, null, m_IniFile);
+                DeleteRootSection(sec);
             // With every argument null the profile API only flushes its cache.
             WritePrivateProfileString(null, null, null, m_IniFile);
         }
