@@ -44,7 +44,7 @@ namespace ConfigHelper
         /// All names and values cross the API as raw bytes in this encoding. The file must
         /// therefore be UTF-8, which Init enforces.
         /// </summary>
-        private static Encoding gpkcode = Encoding.UTF8;
+        private static Encoding m_Encoding = Encoding.UTF8;
 
         public static void Init(string IniFile)
         {
@@ -83,7 +83,7 @@ namespace ConfigHelper
             // Empty and null both become null. For the profile API a null section or key means
             // "all": on write it deletes, and on read it lists names.
             if (strVal == string.Empty || strVal == null) return null;
-            return gpkcode.GetBytes(strVal);
+            return m_Encoding.GetBytes(strVal);
         }
         /// <summary>
         /// 根据 指定的 键值读取
@@ -103,7 +103,7 @@ namespace ConfigHelper
                 // size counts the bytes copied without the terminator. Values longer than 2047
                 // bytes come back truncated, and a multi-byte character can be cut in half.
                 int size = GetPrivateProfileString(secBuf, keyBuf, defBuf, retBuf, 2048, m_IniFile);
-                string ret = gpkcode.GetString(retBuf, 0, size).Trim();
+                string ret = m_Encoding.GetString(retBuf, 0, size).Trim();
                 // Strips the note added by WriteString, for example "8080   <! port >" gives
                 // "8080". LastIndexOf means a "<!" inside the value itself is kept if a note
                 // follows it. A value that starts with "<!" reads as "".
@@ -214,7 +214,7 @@ namespace ConfigHelper
             // with its keys.
             byte[] retBuf = new byte[65536];
             int size = GetPrivateProfileString(null, null, null, retBuf, retBuf.Length, m_IniFile);
-            foreach (string sec in gpkcode.GetString(retBuf, 0, size).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string sec in m_Encoding.GetString(retBuf, 0, size).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
                 DeleteRootSection(sec);
             // With every argument null the profile API only flushes its cache.
             WritePrivateProfileString(null, null, null, m_IniFile);

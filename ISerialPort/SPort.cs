@@ -32,7 +32,7 @@ namespace ISerialPort
         public bool RtsEnable { get { return com.RtsEnable; } set { com.RtsEnable = value; } }
         public bool DtrEnable { get { return com.DtrEnable; } set { com.DtrEnable = value; } }
 
-        private Thread ReceivedThread;
+        private Thread WriteThread;
 
         private bool bolClose = false;
         private bool IsReadLine = false;
@@ -81,18 +81,18 @@ namespace ISerialPort
             datas = new byte[1];
             if (com.IsOpen)
             {
-                int iLenth = com.BytesToRead;
-                if (iLenth > 0)
+                int iLength = com.BytesToRead;
+                if (iLength > 0)
                 {
-                    datas = new byte[iLenth];
-                    com.Read(datas, 0, iLenth);
+                    datas = new byte[iLength];
+                    com.Read(datas, 0, iLength);
                     bOK = true;
                 }
             }
             return bOK;
         }
         #endregion
-        private bool bolWrieLog = false;
+        private bool bolWriteLog = false;
         private void Com_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             if (IsReadLine) return;
@@ -102,8 +102,8 @@ namespace ISerialPort
             {               
                 // Runs on the serial port's own event thread. Returns at once while sReadLine owns
                 // the port, so the event does not consume the bytes that ReadLine is waiting for.
-                int iLenth = com.BytesToRead; //不能用具体的len数据来定义receiveddata的长度。
-                if (iLenth > 0)
+                int iLength = com.BytesToRead; //不能用具体的len数据来定义receiveddata的长度。
+                if (iLength > 0)
                 {
                     // The buffer is shared and cleared on each event. Listeners get a copy from
                     // ToArray, so reuse here does not change what they hold.
@@ -111,12 +111,12 @@ namespace ISerialPort
                     // Drains the port until BytesToRead reports zero, so bytes that arrive during
                     // the loop join the same packet. With ReadInterval of 50 or more, only the
                     // first batch is read and later bytes wait for the next event.
-                    while (iLenth > 0)
+                    while (iLength > 0)
                     {
                         if (bolClose) return;
                         if (!com.IsOpen) return;
-                        byte[] receivedData = new byte[iLenth];                        
-                        com.Read(receivedData, 0, iLenth);
+                        byte[] receivedData = new byte[iLength];                        
+                        com.Read(receivedData, 0, iLength);
                         TempDataPackArr.AddRange(receivedData);
                         if (ReadInterval >= 50)
                         {
@@ -124,8 +124,8 @@ namespace ISerialPort
                             break;
                         }
                         else{
-                            iLenth = com.BytesToRead;
-                            iLenth = com.BytesToRead;// 强制具有延时系统
+                            iLength = com.BytesToRead;
+                            iLength = com.BytesToRead;// 强制具有延时系统
                             if (bolClose) return;
                         }
 
@@ -133,7 +133,7 @@ namespace ISerialPort
 
                     // The hex text is only queued here. It reaches the file when WriteQueueThread
                     // next sends a queued command.
-                    if (bolWrieLog)
+                    if (bolWriteLog)
                     {
                         StringBuilder str = new StringBuilder();
                         foreach (var x in TempDataPackArr)
@@ -172,12 +172,12 @@ namespace ISerialPort
             if (SWriteLog != null) SWriteLog.Dispose();
             SWriteLog = new StreamWriter(strFileLog, false);
             QueueLog = new ConcurrentQueue<string>();
-            bolWrieLog = true;
+            bolWriteLog = true;
         }
 
         private void writeLog(string sText)
         {
-            if (bolWrieLog)
+            if (bolWriteLog)
             {
                 QueueLog.Enqueue(System.DateTime.Now.ToString("HH:mm:ss.fff") + " " + sText + "\r\n");
             }
@@ -212,7 +212,7 @@ namespace ISerialPort
                             {
                                 com.Write(dpack.bDatas, 0, dpack.bDatas.Length);
                                 iDelayTime = dpack.iIntervalTimes;
-                                if (bolWrieLog)
+                                if (bolWriteLog)
                                 {
                                     strsb.Clear();
                                     foreach (var x in dpack.bDatas)
@@ -255,12 +255,12 @@ namespace ISerialPort
             }
         }
 
-        public int iWriteNew(string sNmae, byte[] byteSend, int iInterval = 100)
+        public int iWriteNew(string sName, byte[] byteSend, int iInterval = 100)
         {
             if (bolClose) return -1;
             // Commands are sent in the order they were queued. Returns -1 without queuing once the
             // port has been closed.
-            WriteDataPackQueue.Enqueue(new WriteDataPack { cmdName = sNmae, bDType = 0, bDatas = byteSend, iIntervalTimes = iInterval });
+            WriteDataPackQueue.Enqueue(new WriteDataPack { cmdName = sName, bDType = 0, bDatas = byteSend, iIntervalTimes = iInterval });
             return 0;
         }
 
@@ -302,8 +302,8 @@ namespace ISerialPort
                 // The closed flag is cleared last, so the receive handler ignores traffic until
                 // the buffers have been discarded.
                 bolClose = false;
-                ReceivedThread = new Thread(WriteQueueThread) { IsBackground = true };
-                ReceivedThread.Start();
+                WriteThread = new Thread(WriteQueueThread) { IsBackground = true };
+                WriteThread.Start();
                 return true;
             }
             catch (Exception ex)
@@ -332,8 +332,8 @@ namespace ISerialPort
                     DiscardInBuffer();
                     DiscardOutBuffer();
                     bolClose = false;
-                    ReceivedThread = new Thread(WriteQueueThread) { IsBackground = true };
-                    ReceivedThread.Start();
+                    WriteThread = new Thread(WriteQueueThread) { IsBackground = true };
+                    WriteThread.Start();
                 }
                 return !bolClose && com.IsOpen;
             }

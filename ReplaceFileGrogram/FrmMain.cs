@@ -11,7 +11,7 @@ namespace ReplaceFileGrogram
         /// <summary>
         /// 父进程PID
         /// </summary>
-        private int ParentProcceId;
+        private int ParentProcessId;
 
         /// <summary>
         /// 要替换的文件
@@ -33,10 +33,10 @@ namespace ReplaceFileGrogram
         /// </summary>
         private byte LanguageType;
 
-        public FrmMain(int ParentProcceId, string ReplaceFile, string startProgramName, byte LanguageType)
+        public FrmMain(int ParentProcessId, string ReplaceFile, string startProgramName, byte LanguageType)
         {
             InitializeComponent();
-            this.ParentProcceId = ParentProcceId;
+            this.ParentProcessId = ParentProcessId;
             this.ReplaceFile = ReplaceFile;
             this.startProgramName = startProgramName;
             this.LanguageType = LanguageType;
@@ -57,7 +57,7 @@ namespace ReplaceFileGrogram
         {
             // Files are replaced only once the parent is confirmed gone; the restart happens
             // either way.
-            if (KillProgramPid(ParentProcceId))
+            if (KillProgramPid(ParentProcessId))
             {
                 if (File.Exists(curPath + "\\" + ReplaceFile))
                 {

@@ -13,14 +13,14 @@ namespace ReplaceFileGrogram
         {
             // Needs four arguments: parent PID, list file, program to restart, language byte; a
             // missing or non-numeric one throws here.
-            int ParentProcceId = Convert.ToInt32(args[0]);
+            int ParentProcessId = Convert.ToInt32(args[0]);
             string ReplaceFile = args[1];
             string startProgramName = args[2];
             byte LanguageType = Convert.ToByte(args[3]);
             
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new FrmMain(ParentProcceId, ReplaceFile, startProgramName, LanguageType));
+            Application.Run(new FrmMain(ParentProcessId, ReplaceFile, startProgramName, LanguageType));
         }
     }
 

@@ -191,7 +191,7 @@ namespace SerialPortInterface
         //--------------------------------------------------
         //基礎介面
         //傳送--
-        public int iSendData(byte[] byteSend, int dedayMsTimes = -1)
+        public int iSendData(byte[] byteSend, int delayMsTimes = -1)
         {
             if (!com.IsOpen)
             {
@@ -202,8 +202,8 @@ namespace SerialPortInterface
                 com.Write(byteSend, 0, byteSend.Length);
                 // A negative delay waits for the computed transmit time, zero returns at once, and
                 // a positive value sleeps exactly that many milliseconds.
-                if (dedayMsTimes < 0) Thread.Sleep(get_UseTimes(byteSend.Length));
-                else if (dedayMsTimes > 0) Thread.Sleep(dedayMsTimes);
+                if (delayMsTimes < 0) Thread.Sleep(get_UseTimes(byteSend.Length));
+                else if (delayMsTimes > 0) Thread.Sleep(delayMsTimes);
                 return 0;// << 提前回傳0
             }
             catch (Exception)
@@ -213,7 +213,7 @@ namespace SerialPortInterface
         }
         //基礎介面
         //傳送跟回饋
-        public int iSendData(byte[] byteSend, int dedayMsTimes, out byte[] resultByte)
+        public int iSendData(byte[] byteSend, int delayMsTimes, out byte[] resultByte)
         {
             // resultByte is never null on return, even on failure (-1 port closed, -2 exception).
             resultByte = new byte[1];
@@ -230,19 +230,19 @@ namespace SerialPortInterface
                 int uTimes = get_UseTimes(byteSend.Length);
                 Thread.Sleep(uTimes);//通訊傳送所需時間，依TX數量計算
                 //資料接收很有可能會是分段的，據相應時間繼續等待多少:兩個封包的最大間隔時間，超過延時，視為已經接受完畢
-                if (dedayMsTimes > uTimes)
+                if (delayMsTimes > uTimes)
                 {
-                    dedayMsTimes = dedayMsTimes - uTimes;
-                    while (dedayMsTimes > 0)
+                    delayMsTimes = delayMsTimes - uTimes;
+                    while (delayMsTimes > 0)
                     {
-                        if (dedayMsTimes > 15)
+                        if (delayMsTimes > 15)
                         {
-                            dedayMsTimes -= 15;
+                            delayMsTimes -= 15;
                             Thread.Sleep(15);
                         }
                         else
                         {
-                            Thread.Sleep(dedayMsTimes);
+                            Thread.Sleep(delayMsTimes);
                             break;
                         }
                     }

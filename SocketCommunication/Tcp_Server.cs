@@ -38,7 +38,7 @@ namespace SocketCommunication
 
         /// <summary>
         /// This event is static and shared by every Tcp_Server instance. It is used only by the
-        /// AcceptSoket/AcceptCallback pair.
+        /// AcceptSocket/AcceptCallback pair.
         /// </summary>
         public static ManualResetEvent allDone = new ManualResetEvent(false);
         private bool bolExit;
@@ -177,7 +177,7 @@ namespace SocketCommunication
         /// This is an asynchronous accept loop. allDone keeps only one BeginAccept pending at a
         /// time.
         /// </summary>
-        private void AcceptSoket(Object obj)
+        private void AcceptSocket(Object obj)
         {
             Socket listener = obj as Socket;
             while (!this.bolExit)

@@ -22,7 +22,7 @@ namespace SocketCommunication
         private bool bolStartServiceOK;
         private string sLocalIp; //监测的本机IP
         private int iLocalPort;       //监测的端口号  
-        private System.Net.EndPoint Localep;
+        private System.Net.EndPoint RemoteEp;
         /// <summary>
         /// 监测的点发生变化
         /// </summary>
@@ -116,9 +116,9 @@ namespace SocketCommunication
                     ip = IPAddress.Parse(LocalIp);
                 IPEndPoint ipe = new IPEndPoint(ip, iLocalPort);
                 MYsocket.Bind(ipe);//绑定到本地指定的IP地址和端口上
-                // Localep starts as the bound endpoint. ReceiveFrom then overwrites it with each
+                // RemoteEp starts as the bound endpoint. ReceiveFrom then overwrites it with each
                 // sender's address.
-                Localep = (EndPoint)ipe;
+                RemoteEp = (EndPoint)ipe;
                 // Buffer sizes are applied after Bind. Later changes to the properties have no
                 // effect on the socket.
                 MYsocket.ReceiveBufferSize = this.ReceiveBufferSize;
@@ -168,11 +168,11 @@ namespace SocketCommunication
                 try
                 {
                     //接收指定端用户的请求
-                    result = MYserversocket.ReceiveFrom(_acceptedbyte, ref Localep);
+                    result = MYserversocket.ReceiveFrom(_acceptedbyte, ref RemoteEp);
                     if (result > 0)
                     {
-                        sIp = ((IPEndPoint)Localep).Address.ToString();
-                        ePort = ((IPEndPoint)Localep).Port;
+                        sIp = ((IPEndPoint)RemoteEp).Address.ToString();
+                        ePort = ((IPEndPoint)RemoteEp).Port;
                         if (this.AcceptData != null)
                             AcceptData(sIp + ":" + ePort, 0, _acceptedbyte, result);
                     }

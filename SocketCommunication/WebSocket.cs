@@ -225,7 +225,7 @@ namespace SocketCommunication
                         if (!bolfirst)
                         {
                             bolfirst = true;
-                            clientSocket.Send(PackHandShakeData(GetSecKeyAccetp(recvBytes, recByteLength)));
+                            clientSocket.Send(PackHandShakeData(GetSecKeyAccept(recvBytes, recByteLength)));
                             
                                  Console.WriteLine("已经发送握手协议了....");
                         }
@@ -403,7 +403,7 @@ namespace SocketCommunication
         /// <param name="handShakeBytes"></param>
         /// <param name="bytesLength"></param>
         /// <returns></returns>
-        private string GetSecKeyAccetp(byte[] handShakeBytes, int bytesLength)
+        private string GetSecKeyAccept(byte[] handShakeBytes, int bytesLength)
         {
             string handShakeText = Encoding.UTF8.GetString(handShakeBytes, 0, bytesLength);
             string key = string.Empty;
