@@ -66,11 +66,9 @@ namespace ConfigHelper
                     // UTF-8 with a BOM. The leading newline keeps the BOM bytes on their own line
                     // instead of in front of the first section header.
                     string str = "\r\n" + File.ReadAllText(m_IniFile, Encoding.Default);// 重写入
-                    UTF8Encoding u8 = new UTF8Encoding();
-                    string zre = u8.GetString(u8.GetBytes(str));
                     using (StreamWriter sw = new StreamWriter(m_IniFile, false, Encoding.UTF8)) // false覆盖，写入的文件格式为utf-8
                     {
-                        sw.WriteLine(zre);
+                        sw.WriteLine(str);
                         sw.Close();
                     }
                 }
@@ -102,7 +100,7 @@ namespace ConfigHelper
                 byte[] retBuf = new byte[2048];
                 // size counts the bytes copied without the terminator. Values longer than 2047
                 // bytes come back truncated, and a multi-byte character can be cut in half.
-                int size = GetPrivateProfileString(secBuf, keyBuf, defBuf, retBuf, 2048, m_IniFile);
+                int size = GetPrivateProfileString(secBuf, keyBuf, defBuf, retBuf, retBuf.Length, m_IniFile);
                 string ret = m_Encoding.GetString(retBuf, 0, size).Trim();
                 // Strips the note added by WriteString, for example "8080   <! port >" gives
                 // "8080". LastIndexOf means a "<!" inside the value itself is kept if a note
@@ -140,7 +138,7 @@ namespace ConfigHelper
                 // This path passes .NET strings, not UTF-8 bytes, so non-ASCII text is not handled
                 // the way ReadString handles it.
                 GetPrivateProfileStringA(KeySection, KeyName, defVal,
-                                         lpReturnedString, 2048, m_IniFile);
+                                         lpReturnedString, lpReturnedString.Capacity, m_IniFile);
 
                 string ret = lpReturnedString.ToString().Trim();
                 int pos = ret.LastIndexOf("<!");

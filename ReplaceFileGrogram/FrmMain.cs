@@ -82,10 +82,9 @@ namespace ReplaceFileGrogram
                 }
             }
 
-            string temp1 = curPath + "\\" + startProgramName;
             // The restarted program receives "@@@" followed by this helper's PID.
-            string[] temp2 = { "@@@", System.Diagnostics.Process.GetCurrentProcess().Id.ToString() };
-            StartApplication(temp1, temp2);
+            string[] startArguments = { "@@@", System.Diagnostics.Process.GetCurrentProcess().Id.ToString() };
+            StartApplication(curPath + "\\" + startProgramName, startArguments);
             Application.Exit();
         }
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Runtime.InteropServices;
 namespace SocketCommunication
 {
     /// <summary>
@@ -94,14 +93,13 @@ namespace SocketCommunication
                                          ProtocolType.Tcp);//给对应的协议赋值
                 IPEndPoint ipEnd = new IPEndPoint(ip, iPort);
                 //添加TCP保活机制
-                uint dummy = 0;
                 // The keep-alive structure is three 32-bit unsigned fields: on/off, idle time in
                 // ms, and interval in ms. With a 4-byte uint the array is 12 bytes, at offsets 0,
                 // 4 and 8.
-                byte[] inOptionValues = new byte[System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 3];
+                byte[] inOptionValues = new byte[sizeof(uint) * 3];
                 BitConverter.GetBytes((uint)1).CopyTo(inOptionValues, 0);
-                BitConverter.GetBytes((uint)15000).CopyTo(inOptionValues, Marshal.SizeOf(dummy));//如果在15000ms内无数据，则开始发送keepalive  
-                BitConverter.GetBytes((uint)15000).CopyTo(inOptionValues, Marshal.SizeOf(dummy) * 2);//并每隔15000ms发送一次keepalive 
+                BitConverter.GetBytes((uint)15000).CopyTo(inOptionValues, sizeof(uint));//如果在15000ms内无数据，则开始发送keepalive  
+                BitConverter.GetBytes((uint)15000).CopyTo(inOptionValues, sizeof(uint) * 2);//并每隔15000ms发送一次keepalive 
                 // Keep-alive is set before Connect, so a dead peer is detected after about 15 s
                 // idle plus probes, even when no data flows.
                 client.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null); 

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 
 namespace SocketCommunication
 {
@@ -195,13 +194,12 @@ namespace SocketCommunication
 
 
             //添加TCP保活机制
-            uint dummy = 0;
             // Same 12-byte keep-alive layout as the client: enabled, 15000 ms idle, 15000 ms
             // interval.
-            byte[] inOptionValues = new byte[System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 3];
+            byte[] inOptionValues = new byte[sizeof(uint) * 3];
             BitConverter.GetBytes((uint)1).CopyTo(inOptionValues, 0);
-            BitConverter.GetBytes((uint)15000).CopyTo(inOptionValues, Marshal.SizeOf(dummy));//如果在15000ms内无数据，则开始发送keepalive  
-            BitConverter.GetBytes((uint)15000).CopyTo(inOptionValues, Marshal.SizeOf(dummy) * 2);//并每隔15000ms发送一次keepalive 
+            BitConverter.GetBytes((uint)15000).CopyTo(inOptionValues, sizeof(uint));//如果在15000ms内无数据，则开始发送keepalive  
+            BitConverter.GetBytes((uint)15000).CopyTo(inOptionValues, sizeof(uint) * 2);//并每隔15000ms发送一次keepalive 
             svSocket.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);
 
             string sIpAdress = svSocket.RemoteEndPoint.ToString();
@@ -285,7 +283,6 @@ namespace SocketCommunication
                 try
                 {
                     Socket socketsend = socketwatch.Accept();
-                    string sSenderIP = socketsend.RemoteEndPoint.ToString();
                     Thread threadclient = new Thread(new ParameterizedThreadStart(ReceiveMsg));
                     //设置为后台线程，当所有前台线程关闭时，改线程才会关闭
                     threadclient.IsBackground = true;

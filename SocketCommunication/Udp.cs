@@ -118,7 +118,7 @@ namespace SocketCommunication
                 MYsocket.Bind(ipe);//绑定到本地指定的IP地址和端口上
                 // RemoteEp starts as the bound endpoint. ReceiveFrom then overwrites it with each
                 // sender's address.
-                RemoteEp = (EndPoint)ipe;
+                RemoteEp = ipe;
                 // Buffer sizes are applied after Bind. Later changes to the properties have no
                 // effect on the socket.
                 MYsocket.ReceiveBufferSize = this.ReceiveBufferSize;
@@ -241,7 +241,7 @@ namespace SocketCommunication
                     IPAddress ip;
                     if (IPAddress.TryParse(sIpAdress, out ip))
                     {
-                        EndPoint ep = (EndPoint)(new IPEndPoint(ip, iPort));
+                        EndPoint ep = new IPEndPoint(ip, iPort);
                         // Each call sends one datagram containing the whole array.
                         MYsocket.SendTo(sendBytes, ep);
                         flag = true;

@@ -166,7 +166,6 @@ namespace SocketCommunication
                     // Accepted sockets are handed to their own background thread, so this loop
                     // goes straight back to accepting.
                     SerSocket.ReceiveBufferSize = this.ReceiveBufferSize;
-                    string sIp = sk.RemoteEndPoint.ToString();
                     /*在另外一个后台线程 发送或接受该Socket的消息*/
                     Thread thrRecMsg = new Thread(new ParameterizedThreadStart(ReceiveMsg));
                     thrRecMsg.IsBackground = true;
@@ -415,7 +414,7 @@ namespace SocketCommunication
             {
                 // The captured key is trimmed so the space after the colon does not enter the
                 // hash.
-                key = Regex.Replace(m.Value, "Sec\\-WebSocket\\-Key:(.*?)\\r\\n", "$1").Trim();
+                key = r.Replace(m.Value, "$1").Trim();
             }
             // The key is joined with the fixed GUID from the WebSocket protocol, hashed with SHA-1
             // and Base64-encoded. The browser computes the same value and drops the connection if
@@ -486,7 +485,7 @@ namespace SocketCommunication
                         // The first fragment is tagged 0x81. Later ones are 0x80 when final or
                         // 0x00 when more follow.
                         if (iSo == 0) { byteList[0] = 0x81; } else { byteList[0] = (i == temp.Length - 1) ? (byte)0x80 : (byte)0x00; }
-                        byteList[1] = (byte)126;
+                        byteList[1] = 126;
                         byteList[2] = (byte)(byteList.Count - 4 & 0xFF);
                         byteList[3] = (byte)(byteList.Count - 4 >> 8 & 0xFF);
                         packDataList.Add(byteList.ToArray());
@@ -509,16 +508,15 @@ namespace SocketCommunication
         {
             List<byte[]> list = new List<byte[]>();
             bool bolContinue = true;
-            int num = sendMax;//single length
             int iLoop = 0;
             int iSended = 0;
 
             while (bolContinue)
             {
                 byte[] buf = null;
-                // Chunk iLoop covers bytes [iLoop*num, iLoop*num+num). For example, 150000 bytes
-                // with sendMax 65536 give chunks of 65536, 65536 and 18928.
-                byte[] ret = bytes.Skip(iLoop * num).Take(num).ToArray();
+                // Chunk iLoop covers bytes [iLoop*sendMax, iLoop*sendMax+sendMax). For example,
+                // 150000 bytes with sendMax 65536 give chunks of 65536, 65536 and 18928.
+                byte[] ret = bytes.Skip(iLoop * sendMax).Take(sendMax).ToArray();
                 iSended += ret.Length;
                 // An empty message still gets its one empty frame.
                 if (ret.Length != 0 || iLoop == 0)
